@@ -81,7 +81,7 @@ namespace Intel.GALDETRO.Common.DalAssembliesResolver
                 }
             }
 
-            throw new Exception(string.Format("Cannot load assembly:{0}", name + ".dll"));
+            return null;
         }
     }
 }

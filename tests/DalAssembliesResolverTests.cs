@@ -85,8 +85,7 @@ namespace Tests
         {
             DalAssembliesResolver.AssembliesResolver();
 
-            Exception e = Assert.ThrowsAny<Exception>(() => Assembly.Load("FoundNowhere"));
-            Assert.Contains("Cannot load assembly:FoundNowhere.dll", e.Message);
+            Assert.Throws<FileNotFoundException>(() => Assembly.Load("FoundNowhere"));
         }
     }
 }
